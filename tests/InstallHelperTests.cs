@@ -55,7 +55,7 @@ namespace DesktopWebInstaller.Tests
         InstallHelper.Log("x");
         InstallHelper.Log("y", false);
 
-        Assert.Matches(new Regex(@"^\[\d\d:\d\d:\d\d\.\d{3}\] x\r\ny\r\n$"), File.ReadAllText(InstallHelper.VideoLogFile));
+        Assert.Matches(new Regex(@"^\[\d\d:\d\d:\d\d\.\d{3}\] x\r\ny\r\n\z"), File.ReadAllText(InstallHelper.VideoLogFile));
       }
       finally
       {
