@@ -81,11 +81,13 @@ namespace DesktopWebInstaller
             FileName = "cricket.exe",
             WorkingDirectory = InstalledExeFolder,
           };
-          var proc = new Process
+          using (var proc = new Process
           {
             StartInfo = info,
-          };
-          proc.Start();
+          })
+          {
+            proc.Start();
+          }
 
           if (uninstallClickonce)
           {
@@ -126,11 +128,13 @@ namespace DesktopWebInstaller
             WorkingDirectory = InstalledPath,
             WindowStyle = ProcessWindowStyle.Hidden,
           };
-          var proc = new Process
+          using (var proc = new Process
           {
             StartInfo = info,
-          };
-          proc.Start();
+          })
+          {
+            proc.Start();
+          }
 
           return true;
         }

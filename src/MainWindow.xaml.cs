@@ -94,17 +94,19 @@ namespace DesktopWebInstaller
       var success = false;
       try
       {
-        WebClient client = new WebClient();
-        client.DownloadProgressChanged += (sender, e) =>
+        using (WebClient client = new WebClient())
         {
-          UpdateDownloadProgress(e.ProgressPercentage);
-        };
-        client.DownloadFileCompleted += (e, w) =>
-        {
-          success = File.Exists(localPath);
-        };
+          client.DownloadProgressChanged += (sender, e) =>
+          {
+            UpdateDownloadProgress(e.ProgressPercentage);
+          };
+          client.DownloadFileCompleted += (e, w) =>
+          {
+            success = File.Exists(localPath);
+          };
 
-        await client.DownloadFileTaskAsync(new Uri(url), localPath);
+          await client.DownloadFileTaskAsync(new Uri(url), localPath);
+        }
       }
       catch (Exception)
       {
