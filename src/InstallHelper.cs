@@ -151,18 +151,18 @@ namespace DesktopWebInstaller
 
     #region Logging
 
-    public static string VideoLogFile = Path.Combine(Path.GetTempPath(), "miretia-webinstaller.txt");
+    public static string LogFile = Path.Combine(Path.GetTempPath(), "miretia-webinstaller.txt");
 
 
     public static void Log(string text, bool addTimestamp = true)
     {
       var now = DateTime.Now;
       var logEntry = addTimestamp ? "[" + now.ToString("hh:mm:ss.fff") + "] " + text : text;
-      if (!string.IsNullOrEmpty(VideoLogFile))
+      if (!string.IsNullOrEmpty(LogFile))
       {
         try
         {
-          File.AppendAllText(VideoLogFile, logEntry + "\r\n");
+          File.AppendAllText(LogFile, logEntry + "\r\n");
         }
         catch
         {

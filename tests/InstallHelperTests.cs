@@ -49,17 +49,17 @@ namespace DesktopWebInstaller.Tests
     [Fact]
     public void LogAppendsALineWithOrWithoutTimestamp()
     {
-      InstallHelper.VideoLogFile = Path.GetTempFileName();
+      InstallHelper.LogFile = Path.GetTempFileName();
       try
       {
         InstallHelper.Log("x");
         InstallHelper.Log("y", false);
 
-        Assert.Matches(new Regex(@"^\[\d\d:\d\d:\d\d\.\d{3}\] x\r\ny\r\n\z"), File.ReadAllText(InstallHelper.VideoLogFile));
+        Assert.Matches(new Regex(@"^\[\d\d:\d\d:\d\d\.\d{3}\] x\r\ny\r\n\z"), File.ReadAllText(InstallHelper.LogFile));
       }
       finally
       {
-        File.Delete(InstallHelper.VideoLogFile);
+        File.Delete(InstallHelper.LogFile);
       }
     }
 
