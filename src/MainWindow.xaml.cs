@@ -100,7 +100,7 @@ namespace DesktopWebInstaller
           {
             UpdateDownloadProgress(e.ProgressPercentage);
           };
-          client.DownloadFileCompleted += (e, w) =>
+          client.DownloadFileCompleted += (sender, e) =>
           {
             success = File.Exists(localPath);
           };
