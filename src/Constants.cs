@@ -7,8 +7,8 @@ namespace DesktopWebInstaller
   class Constants
   {
     public const string LaunchExistingSwitch = "/launchexisting";
-    public const string IntallerMachineRegistryBase = @"HKEY_LOCAL_MACHINE";
-    public const string IntallerUserRegistryBase = @"HKEY_CURRENT_USER";
+    public const string InstallerMachineRegistryBase = @"HKEY_LOCAL_MACHINE";
+    public const string InstallerUserRegistryBase = @"HKEY_CURRENT_USER";
     public const string InstallerBaseRegistryKey = @"\SOFTWARE\WOW6432Node\NV Play\";
     public const string InstallerBaseRegistryKey32 = @"\SOFTWARE\NV Play\";
     public const string InstallerPathRegistryName = "Path";

@@ -35,10 +35,10 @@ namespace DesktopWebInstaller
       {
         if (_installedPath == null)
         {
-          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.IntallerUserRegistryBase + Constants.InstallerRegistryKey, Constants.InstallerPathRegistryName);
-          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.IntallerUserRegistryBase + Constants.InstallerRegistryKey32, Constants.InstallerPathRegistryName);
-          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.IntallerMachineRegistryBase + Constants.InstallerRegistryKey, Constants.InstallerPathRegistryName);
-          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.IntallerMachineRegistryBase + Constants.InstallerRegistryKey32, Constants.InstallerPathRegistryName);
+          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.InstallerUserRegistryBase + Constants.InstallerRegistryKey, Constants.InstallerPathRegistryName);
+          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.InstallerUserRegistryBase + Constants.InstallerRegistryKey32, Constants.InstallerPathRegistryName);
+          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.InstallerMachineRegistryBase + Constants.InstallerRegistryKey, Constants.InstallerPathRegistryName);
+          _installedPath = GetRegistryValueIfNotSetSafe(_installedPath, Constants.InstallerMachineRegistryBase + Constants.InstallerRegistryKey32, Constants.InstallerPathRegistryName);
         }
         return _installedPath;
       }

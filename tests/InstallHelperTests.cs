@@ -13,8 +13,8 @@ namespace DesktopWebInstaller.Tests
     [Fact]
     public void InstalledPathComesFromTheFirstKeyFoundAndNeedsTheExe()
     {
-      var firstKey = Constants.IntallerUserRegistryBase + Constants.InstallerRegistryKey;
-      var secondKey = Constants.IntallerUserRegistryBase + Constants.InstallerRegistryKey32;
+      var firstKey = Constants.InstallerUserRegistryBase + Constants.InstallerRegistryKey;
+      var secondKey = Constants.InstallerUserRegistryBase + Constants.InstallerRegistryKey32;
       var firstFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
       var secondFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
       Registry.SetValue(firstKey, Constants.InstallerPathRegistryName, firstFolder);
